@@ -16,9 +16,7 @@ namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2HostResourceAccessKind
     {
-        Deny,
-        Allow,
-        DenyCors
+        Allow = 1
     }
 
     public enum CoreWebView2WebErrorStatus
@@ -58,11 +56,11 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Settings
     {
-        public bool AreDevToolsEnabled { get; set; } = true;
-        public bool AreDefaultContextMenusEnabled { get; set; } = true;
-        public bool IsStatusBarEnabled { get; set; } = true;
-        public bool IsZoomControlEnabled { get; set; } = true;
-        public bool IsBuiltInErrorPageEnabled { get; set; } = true;
+        public bool AreDevToolsEnabled { get; set; }
+        public bool AreDefaultContextMenusEnabled { get; set; }
+        public bool IsStatusBarEnabled { get; set; }
+        public bool IsZoomControlEnabled { get; set; }
+        public bool IsBuiltInErrorPageEnabled { get; set; }
     }
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
@@ -90,14 +88,14 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2
     {
         private const string BridgeScript = @"(function () {
-            var listeners = new EventTarget();
-            window.chrome = window.chrome || {};
-            window.chrome.webview = {
-                postMessage: function (message) { __frostPost(JSON.stringify(message)); },
-                addEventListener: listeners.addEventListener.bind(listeners),
-                deliver: function (data) { listeners.dispatchEvent(new MessageEvent('message', { data: data })); }
-            };
-        })();";
+    var listeners = new EventTarget();
+    window.chrome = window.chrome || {};
+    window.chrome.webview = {
+        postMessage: function (message) { __frostPost(JSON.stringify(message)); },
+        addEventListener: listeners.addEventListener.bind(listeners),
+        deliver: function (data) { listeners.dispatchEvent(new MessageEvent('message', { data: data })); }
+    };
+})();";
 
         private static readonly Dictionary<string, string> ContentTypes = new Dictionary<string, string>
         {

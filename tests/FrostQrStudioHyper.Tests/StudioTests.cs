@@ -14,6 +14,8 @@ namespace FrostQrStudioHyper.Tests
 {
     public class StudioTests
     {
+        private const string Pill = "document.querySelector('[data-testid=\"bottom-scanguard-pill\"]').textContent";
+        private const string Preview = "document.querySelector('[data-testid=\"live-qr-preview\"]')";
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         private static readonly Lazy<string> WwwDir = new Lazy<string>(() =>
         {
@@ -52,7 +54,7 @@ namespace FrostQrStudioHyper.Tests
                     try
                     {
                         var view = (WebView2)form.Controls[0];
-                        await Until(view, "document.querySelector('[data-testid=\"bottom-scanguard-pill\"]').textContent");
+                        await Until(view, Pill);
                         await steps(view);
                     }
                     catch (Exception ex)
@@ -89,6 +91,11 @@ namespace FrostQrStudioHyper.Tests
                 await Task.Delay(100);
             }
             throw new TimeoutException(condition);
+        }
+
+        private static Task<object> Value(WebView2 view, string field)
+        {
+            return Eval(view, "document.getElementById('" + field + "').value");
         }
 
         private static Task<object> Type(WebView2 view, string field, string value)
@@ -142,9 +149,9 @@ namespace FrostQrStudioHyper.Tests
             WithStudio(project, async view =>
             {
                 await Until(view, "document.getElementById('content').value === 'FROST poster 42'");
-                Assert.Equal("#112233", await Eval(view, "document.getElementById('foreground').value"));
-                Assert.Equal(true, await Eval(view, "document.querySelectorAll('[data-testid=\"live-qr-preview\"] svg rect').length > 100"));
-                Assert.Equal("ScanGuard PASS", await Eval(view, "document.querySelector('[data-testid=\"bottom-scanguard-pill\"]').textContent"));
+                Assert.Equal("#112233", await Value(view, "foreground"));
+                Assert.Equal(true, await Eval(view, Preview + ".querySelectorAll('svg rect').length > 100"));
+                Assert.Equal("ScanGuard PASS", await Eval(view, Pill));
             });
         }
 
@@ -157,11 +164,11 @@ namespace FrostQrStudioHyper.Tests
             WithStudio(null, async view =>
             {
                 await ClickThroughDialog(view, "open-project", "Open FROST QR Project (.frostqr)", Path.Combine(folder, "menu.frostqr"), "Opened menu.frostqr");
-                Assert.Equal("menu of the day", await Eval(view, "document.getElementById('content').value"));
-                Assert.Equal("#ffffee", await Eval(view, "document.getElementById('background').value"));
+                Assert.Equal("menu of the day", await Value(view, "content"));
+                Assert.Equal("#ffffee", await Value(view, "background"));
 
                 await ClickThroughDialog(view, "open-project", "Open FROST QR Project (.frostqr)", Path.Combine(folder, "notes.json"), "notes.json is not a FROST QR project");
-                Assert.Equal("menu of the day", await Eval(view, "document.getElementById('content').value"));
+                Assert.Equal("menu of the day", await Value(view, "content"));
             });
         }
 
@@ -190,7 +197,7 @@ namespace FrostQrStudioHyper.Tests
             {
                 await Eval(view, "document.getElementById('copy-svg').click()");
                 await Until(view, "document.getElementById('status').textContent.indexOf('copied') >= 0");
-                Assert.Equal(await Eval(view, "document.querySelector('[data-testid=\"live-qr-preview\"]').innerHTML"), Clipboard.GetText());
+                Assert.Equal(await Eval(view, Preview + ".innerHTML"), Clipboard.GetText());
             });
         }
 
@@ -199,13 +206,12 @@ namespace FrostQrStudioHyper.Tests
         {
             WithStudio(null, async view =>
             {
-                string pill = "document.querySelector('[data-testid=\"bottom-scanguard-pill\"]').textContent";
                 await Type(view, "content", "");
-                Assert.Equal("ScanGuard FAIL", await Eval(view, pill));
+                Assert.Equal("ScanGuard FAIL", await Eval(view, Pill));
                 await Type(view, "content", "readable again");
-                Assert.Equal("ScanGuard PASS", await Eval(view, pill));
+                Assert.Equal("ScanGuard PASS", await Eval(view, Pill));
                 await Type(view, "foreground", "#f8fafc");
-                Assert.Equal("ScanGuard FAIL", await Eval(view, pill));
+                Assert.Equal("ScanGuard FAIL", await Eval(view, Pill));
             });
         }
     }
