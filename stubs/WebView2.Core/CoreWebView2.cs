@@ -126,7 +126,7 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
         internal event Action<byte[]> FrameReceived;
 
-        internal static async Task<CoreWebView2> StartAsync(CoreWebView2Environment environment, int width, int height)
+        internal static async Task<CoreWebView2> StartAsync(CoreWebView2Environment environment)
         {
             CoreWebView2 core = new CoreWebView2();
             var endpoint = new TaskCompletionSource<string>();
@@ -164,7 +164,6 @@ namespace Microsoft.Web.WebView2.Core
             await core.Call("Runtime.addBinding", new { name = "__frostPost" });
             await core.Call("Page.addScriptToEvaluateOnNewDocument", new { source = BridgeScript });
             await core.Call("Fetch.enable", new { patterns = new[] { new { urlPattern = "*" } } });
-            await core.Call("Emulation.setDeviceMetricsOverride", new { width, height, deviceScaleFactor = 1, mobile = false });
             await core.Call("Page.startScreencast", new { format = "jpeg", quality = 90 });
             return core;
         }

@@ -40,9 +40,10 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
-            CoreWebView2 core = await CoreWebView2.StartAsync(environment, ClientSize.Width, ClientSize.Height);
+            CoreWebView2 core = await CoreWebView2.StartAsync(environment);
             core.FrameReceived += OnFrameReceived;
             CoreWebView2 = core;
+            OnResize(EventArgs.Empty);
         }
 
         protected override void OnPaint(PaintEventArgs e)
