@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using System.Runtime.InteropServices;
@@ -138,7 +139,7 @@ namespace FrostQrStudioHyper
                     try
                     {
                         JavaScriptSerializer jss = new JavaScriptSerializer();
-                        File.WriteAllText(outPath, "{\"ok\":false,\"error\":" + jss.Serialize((object)ex.ToString()) + "}", System.Text.Encoding.UTF8);
+                        File.WriteAllText(outPath, "{\"ok\":false,\"error\":" + jss.Serialize(ex.ToString()) + "}", Encoding.UTF8);
                     }
                     catch { }
                     return 2;
@@ -164,7 +165,7 @@ namespace FrostQrStudioHyper
                              "Windows 10/11 includes WebView2 by default via Windows Update. Please install the free Microsoft Edge WebView2 Runtime (Evergreen) or use FROST QR STUDIO WEB OFFLINE.";
                 if (!string.IsNullOrEmpty(verifyOutPath))
                 {
-                    File.WriteAllText(verifyOutPath, "{\"ok\":false,\"error\":\"WebView2 Runtime missing\"}", System.Text.Encoding.UTF8);
+                    File.WriteAllText(verifyOutPath, "{\"ok\":false,\"error\":\"WebView2 Runtime missing\"}", Encoding.UTF8);
                     return 3;
                 }
                 MessageBox.Show(msg, "FROST QR STUDIO HYPER — WebView2 Runtime Required", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -233,7 +234,7 @@ namespace FrostQrStudioHyper
             
             string stampTag = RuntimeVersionTag + "_" + new FileInfo(Assembly.GetExecutingAssembly().Location).LastWriteTimeUtc.Ticks;
             string stampFile = Path.Combine(_wwwDir, ".frost_www_stamp");
-            string previous = File.Exists(stampFile) ? File.ReadAllText(stampFile, System.Text.Encoding.UTF8).Trim() : "";
+            string previous = File.Exists(stampFile) ? File.ReadAllText(stampFile, Encoding.UTF8).Trim() : "";
             if (previous != stampTag || !File.Exists(Path.Combine(_wwwDir, "index.html")))
             {
                 if (Directory.Exists(_wwwDir))
@@ -245,7 +246,7 @@ namespace FrostQrStudioHyper
                 ExtractResourceAlways("app_www.zip", zipPath);
                 ZipFile.ExtractToDirectory(zipPath, _wwwDir);
                 try { File.Delete(zipPath); } catch { }
-                File.WriteAllText(stampFile, stampTag, new System.Text.UTF8Encoding(false));
+                File.WriteAllText(stampFile, stampTag, new UTF8Encoding(false));
             }
         }
     }
