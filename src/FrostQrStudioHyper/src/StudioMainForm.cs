@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Text;
@@ -181,12 +182,11 @@ namespace FrostQrStudioHyper
                 for (int i = 0; i < 40; i++)
                 {
                     await Task.Delay(300);
-                    string script_res = await _webView.CoreWebView2.ExecuteScriptAsync(script);
-                    if (!string.IsNullOrEmpty(script_res))
+                    string scriptResult = await _webView.CoreWebView2.ExecuteScriptAsync(script);
+                    if (!string.IsNullOrEmpty(scriptResult))
                     {
-                        string innerJson = _json.Deserialize<string>(script_res);
-                        lastJson = innerJson;
-                        var obj = _json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(innerJson);
+                        lastJson = _json.Deserialize<string>(scriptResult);
+                        var obj = _json.Deserialize<Dictionary<string, object>>(lastJson);
                         if (obj != null && obj.ContainsKey("ready") && Convert.ToBoolean(obj["ready"]))
                         {
                             ok = true;
@@ -195,16 +195,15 @@ namespace FrostQrStudioHyper
                     }
                 }
 
-                var output = new System.Collections.Generic.Dictionary<string, object>();
+                var output = new Dictionary<string, object>();
                 output.Add("ok", ok);
                 output.Add("runtimeVersion", CoreWebView2Environment.GetAvailableBrowserVersionString(null, null));
                 output.Add("isPortable", _isPortable);
                 output.Add("userDataDir", _userDataDir);
                 output.Add("userDataDirExists", Directory.Exists(_userDataDir));
                 output.Add("dom", _json.Deserialize<object>(lastJson));
-                var result = output;
 
-                File.WriteAllText(_verifyOutPath, _json.Serialize(result), Encoding.UTF8);
+                File.WriteAllText(_verifyOutPath, _json.Serialize(output), Encoding.UTF8);
                 ExitCode = ok ? 0 : 6;
             }
             catch (Exception ex)
@@ -232,7 +231,7 @@ namespace FrostQrStudioHyper
         {
             try
             {
-                var msg = _json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(e.WebMessageAsJson);
+                var msg = _json.Deserialize<Dictionary<string, object>>(e.WebMessageAsJson);
                 if (msg == null) return;
 
                 string id = msg.ContainsKey("id") ? Convert.ToString(msg["id"]) : "";
@@ -258,8 +257,7 @@ namespace FrostQrStudioHyper
                         dlg.Filter = string.IsNullOrEmpty(ext)
                             ? "All Files (*.*)|*.*"
                             : $"{ext.TrimStart('.').ToUpperInvariant()} File (*{ext})|*{ext}|All Files (*.*)|*.*";
-                        DialogResult dr = dlg.ShowDialog(this);
-                        if (dr == DialogResult.OK && !string.IsNullOrWhiteSpace(dlg.FileName))
+                        if (dlg.ShowDialog(this) == DialogResult.OK && !string.IsNullOrWhiteSpace(dlg.FileName))
                         {
                             File.WriteAllBytes(dlg.FileName, bytes);
                             PostResponse(id, new { ok = true, path = dlg.FileName });
